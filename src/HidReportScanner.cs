@@ -3,7 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading;
-using DorlanoModule.HidLibrary;
+using NetumModule.HidLibrary;
 
 namespace ScanProcess
 {
