@@ -66,6 +66,7 @@ namespace ScanProcess
         public void StartListen()
         {
             IsListening = true;
+            BeginReadReport();
         }
         /// <summary>
         /// 停止监听

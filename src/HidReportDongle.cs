@@ -59,6 +59,7 @@ namespace ScanProcess
         public void StartListen()
         {
             IsListening = true;
+            BeginReadReport();
         }
         /// <summary>
         /// 停止监听
@@ -170,19 +171,17 @@ namespace ScanProcess
             var device = Device.CreateReport();
             device.ReportId = ReportId;
             device.Data = buffer;
-            // No read is started here, so Result becomes true only if another read chain is
-            // already running; otherwise this waits the full 1000 ms and returns false.
+            // No read is started here: the answer comes through the read loop that StartListen
+            // starts; without it this waits the full 1000 ms and returns false.
+            entity = new HidReportResult()
+            {
+                Symbol = "",
+                SendByte = buffer
+            };
+            ReceiveReset.Reset();//设置为无信号 继续接收数据
             var result = Device.WriteReport(device);
             if (result)
             {
-                // entity is created after the write, so a reply handled before this point cannot
-                // be recorded.
-                entity = new HidReportResult()
-                {
-                    Symbol = "",
-                    SendByte = buffer
-                };
-                ReceiveReset.Reset();//设置为无信号 继续接收数据
                 ReceiveReset.WaitOne(1000);//等待消息完成回复
                 result = entity.Result;
                 if (result)

@@ -62,10 +62,14 @@ namespace ScanProcess
         }
 
         /// <summary>
-        /// Listening only decides whether received reports are forwarded to DataRecieved. Command
-        /// replies are captured either way.
+        /// Starts the read loop, so reports the scanner sends of its own reach DataRecieved while
+        /// listening. Command replies are captured either way.
         /// </summary>
-        public void StartListen() => IsListening = true;
+        public void StartListen()
+        {
+            IsListening = true;
+            BeginReadReport();
+        }
 
         public void StopListen() => IsListening = false;
 
