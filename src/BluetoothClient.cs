@@ -40,6 +40,7 @@ namespace ScanProcess
         public BluetoothDevice BluetoothDevice => device;
         private void Bluetooth_AdvertisementReceived(object sender, BluetoothAdvertisingEvent e)
         {
+            DebugHelper.WriteLine($"Advertisement Device Id:{e.Device.Id} Name:{e.Name} Rssi:{e.Rssi}");
         }
         /// <summary>
         /// Runs on every GATT disconnect and tries one reconnect; a failed reconnect is swallowed
