@@ -43,15 +43,18 @@ namespace ScanProcess
             DebugHelper.WriteLine($"Advertisement Device Id:{e.Device.Id} Name:{e.Name} Rssi:{e.Rssi}");
         }
         /// <summary>
-        /// Runs on every GATT disconnect and tries one reconnect; a failed reconnect is swallowed
-        /// and not retried.
+        /// Runs on every GATT disconnect and tries one reconnect; a failed RSSI read or reconnect
+        /// is swallowed and not retried.
         /// </summary>
         private async void Device_GattServerDisconnected(object sender, EventArgs e)
         {
             if (sender is BluetoothDevice mDevice)
             {
-                // ReadRssi().Result blocks this handler until the RSSI read completes.
-                DebugHelper.WriteLine($"Reconnection Device Name:{mDevice.Name} Rssi:{mDevice.Gatt.ReadRssi().Result}");
+                try
+                {
+                    DebugHelper.WriteLine($"Reconnection Device Name:{mDevice.Name} Rssi:{await mDevice.Gatt.ReadRssi()}");
+                }
+                catch (Exception) { }
                 try
                 {
                     await mDevice.Gatt.ConnectAsync();
@@ -96,7 +99,8 @@ namespace ScanProcess
         public async void StartScan()
         {
             // async void: a failure to start the scan is not seen by the caller, and the method
-            // returns before the scan is running.
+            // returns before the scan is running. A scan already running is stopped first.
+            StopScan();
             lescan = await Bluetooth.RequestLEScanAsync();
 
             Bluetooth.AdvertisementReceived += Bluetooth_AdvertisementReceived;
@@ -119,8 +123,9 @@ namespace ScanProcess
         /// <param name="address"></param>
         public async Task Activate(string address = "DD0D30E9A8BB")
         {
-            // If no device is found, device stays null, nothing is connected, and IsConnected
-            // reports false.
+            // A device already activated is deactivated first. If no device is found, device
+            // stays null, nothing is connected, and IsConnected reports false.
+            await Deactivate();
             device = await BluetoothDevice.FromIdAsync(address);
             if (device != null)
             {
@@ -196,10 +201,14 @@ namespace ScanProcess
         public async void SendCommand(byte[] cmds)
         {
             // With no write characteristic or no live link the command is dropped without any
-            // signal; async void also hides write failures from the caller.
+            // signal; a failed write is swallowed, so the caller does not see it either.
             if (write != null && write.Service.Device.Gatt.IsConnected)
             {
-                await write.WriteValueWithResponseAsync(cmds);
+                try
+                {
+                    await write.WriteValueWithResponseAsync(cmds);
+                }
+                catch (Exception) { }
             }
         }
         /// <summary>

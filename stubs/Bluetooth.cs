@@ -105,7 +105,8 @@ namespace InTheHand.Bluetooth
             Device.OnDisconnected();
         }
 
-        public Task<short> ReadRssi() => Task.FromResult(Device.Rssi);
+        /// <summary>The signal strength of a live link; on a dropped link the read fails.</summary>
+        public Task<short> ReadRssi() => IsConnected ? Task.FromResult(Device.Rssi) : Task.FromException<short>(new InvalidOperationException("Not connected"));
 
         public Task<List<GattService>> GetPrimaryServicesAsync() => Task.FromResult(new List<GattService> { service });
 

@@ -70,8 +70,16 @@ namespace ScanProcess.Tests
 
             await client.Activate("000000000000");
             Assert.False(client.IsConnected);
+
+            // A write that fails is not thrown out of SendCommand.
+            InRange("DD0D30E9A8BD", _ => throw new InvalidOperationException("Write failed"));
+            await client.Activate("DD0D30E9A8BD");
+            await Task.Run(() => client.SendCommand(new byte[] { 0x7E, 0x00 }));
+            Thread.Sleep(100);
+            await client.Deactivate();
             client.ReceivedEvent -= handler;
             Bluetooth.InRange.TryRemove("DD0D30E9A8BB", out _);
+            Bluetooth.InRange.TryRemove("DD0D30E9A8BD", out _);
         }
 
         [Fact]
