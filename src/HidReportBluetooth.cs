@@ -170,14 +170,14 @@ namespace ScanProcess
             mIndex++;
             if (bytes != null)
             {
-                // The length is one byte and uses string length, not encoded byte count; non-ASCII
-                // text or more than 252 bytes of content gives a wrong length.
-                buffer[mIndex] = (byte)(commod.Length + bytes.Length + 3);
+                // The length is one byte and counts the UTF-8 bytes; more than 252 bytes of content
+                // gives a wrong length.
+                buffer[mIndex] = (byte)(Encoding.UTF8.GetByteCount(commod) + bytes.Length + 3);
                 mIndex++;
             }
             else
             {
-                buffer[mIndex] = (byte)(commod.Length + 3);
+                buffer[mIndex] = (byte)(Encoding.UTF8.GetByteCount(commod) + 3);
                 mIndex++;
             }
             foreach (var b in Encoding.UTF8.GetBytes(commod))
@@ -214,10 +214,9 @@ namespace ScanProcess
             {
                 if (ack)
                 {
-                    // Each acknowledged call starts another read chain. ReadReport re-arms itself,
-                    // so chains pile up over calls; the isReading guard in BeginReadReport is not
-                    // used on this path.
-                    Device.ReadReport(ReadReport);
+                    // Starts the read chain unless it is already running; ReadReport re-arms
+                    // itself.
+                    BeginReadReport();
                     // After 2000 ms without a reply, Result is still false and data stays null.
                     ReceiveReset.WaitOne(2000);//等待消息完成回复
                     result = entity.Result;
@@ -313,13 +312,17 @@ namespace ScanProcess
         /// </summary>
         public void Dispose()
         {
+            Device.Inserted -= ScannerInserted;
+            Device.Removed -= ScannerRemoved;
+            Device.MonitorDeviceEvents = false;
             Device.CloseDevice();
             GC.SuppressFinalize(this);
         }
 
         ~HidReportBluetooth()
         {
-            Dispose();
+            // Device is null when the constructor threw on a path that is not there.
+            if (Device != null) Dispose();
         }
     }
 }

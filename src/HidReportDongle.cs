@@ -171,8 +171,6 @@ namespace ScanProcess
             var device = Device.CreateReport();
             device.ReportId = ReportId;
             device.Data = buffer;
-            // No read is started here: the answer comes through the read loop that StartListen
-            // starts; without it this waits the full 1000 ms and returns false.
             entity = new HidReportResult()
             {
                 Symbol = "",
@@ -182,6 +180,8 @@ namespace ScanProcess
             var result = Device.WriteReport(device);
             if (result)
             {
+                // The answer comes through the read loop, started here unless already running.
+                BeginReadReport();
                 ReceiveReset.WaitOne(1000);//等待消息完成回复
                 result = entity.Result;
                 if (result)
@@ -251,13 +251,17 @@ namespace ScanProcess
 
         public void Dispose()
         {
+            Device.Inserted -= ScannerInserted;
+            Device.Removed -= ScannerRemoved;
+            Device.MonitorDeviceEvents = false;
             Device.CloseDevice();
             GC.SuppressFinalize(this);
         }
 
         ~HidReportDongle()
         {
-            Dispose();
+            // Device is null when the constructor threw on a path that is not there.
+            if (Device != null) Dispose();
         }
     }
 }

@@ -340,13 +340,13 @@ namespace ScanProcess
             {
                 var result = false;
                 var check = -1;
-                // The state is the raw byte that follows the first '=' (0x3D). That is an ASCII
-                // digit, so "3" gives 51, not 3. If there is no '=' the result is -1.
+                // The state is the ASCII digit that follows the first '=' (0x3D), so "3" gives 3.
+                // If there is no '=' the result is -1.
                 foreach (var item in data)
                 {
                     if (result)
                     {
-                        check = item;
+                        check = item - '0';
                         break;
                     }
 
@@ -378,7 +378,7 @@ namespace ScanProcess
                 {
                     if (result)
                     {
-                        check = item;
+                        check = item - '0';
                         break;
                     }
 
@@ -422,12 +422,10 @@ namespace ScanProcess
                 if (again)
                 {
                     ReceiveReset.Reset();
-                    ReceiveReset.WaitOne(3000);
                     // entity belongs to the AT+ADDR command just sent; this waits for a second
                     // report and reads it from that same entity. Result is already true from the
-                    // first reply, so the wait is not checked and data holds whichever report
-                    // arrived last.
-                    if (entity.Result)
+                    // first reply, so only a second report within the wait counts.
+                    if (ReceiveReset.WaitOne(3000) && entity.Result)
                     {
                         data = entity.ReadByte;
                         byte[] bAddr = new byte[12];
@@ -628,11 +626,15 @@ namespace ScanProcess
             {
                 if (ack)
                 {
-                    // Each call queues another read callback, and ReadReport re-queues itself
-                    // after every report, so reads pile up over many commands.
-                    Device.ReadReport(ReadReport);
+                    // Starts the read loop unless it is already running; ReadReport re-queues
+                    // itself after every report.
+                    BeginReadReport();
                     ReceiveReset.WaitOne(3000);
                     result = entity.Result;
+                    if (result)
+                    {
+                        data = entity.ReadByte;
+                    }
                 }
             }
 
@@ -663,8 +665,7 @@ namespace ScanProcess
             data = null;
 
             // Product IDs 0x4D9 and 0x4DA use the new frame: type, length, command, parameters,
-            // 1-byte checksum. The length counts the command plus 3 and assumes ASCII, because it
-            // uses command.Length and not the UTF-8 byte count.
+            // 1-byte checksum. The length counts the command's UTF-8 bytes plus 3.
             if (Device.Attributes.ProductId == 0x4D9 || Device.Attributes.ProductId == 0x4DA)
             {
                 //新格式
@@ -674,12 +675,12 @@ namespace ScanProcess
                 {
                     // The length wraps as a byte, and the 1024-byte buffer puts a limit on command
                     // plus parameters.
-                    buffer[offSet] = (byte)(command.Length + bytes.Length + 3);
+                    buffer[offSet] = (byte)(Encoding.UTF8.GetByteCount(command) + bytes.Length + 3);
                     offSet++;
                 }
                 else
                 {
-                    buffer[offSet] = (byte)(command.Length + 3);
+                    buffer[offSet] = (byte)(Encoding.UTF8.GetByteCount(command) + 3);
                     offSet++;
                 }
 
@@ -714,12 +715,12 @@ namespace ScanProcess
                 offSet++;
                 if (bytes != null)
                 {
-                    buffer[offSet] = (byte)(command.Length + bytes.Length);
+                    buffer[offSet] = (byte)(Encoding.UTF8.GetByteCount(command) + bytes.Length);
                     offSet++;
                 }
                 else
                 {
-                    buffer[offSet] = (byte)command.Length;
+                    buffer[offSet] = (byte)Encoding.UTF8.GetByteCount(command);
                     offSet++;
                 }
 
@@ -756,7 +757,7 @@ namespace ScanProcess
             {
                 if (ack)
                 {
-                    Device.ReadReport(ReadReport);
+                    BeginReadReport();
                     ReceiveReset.WaitOne(3000); //資料等3秒
                     result = entity.Result; //如果等不到可能是解析處理或反應時間太慢, 就要加上異動修正
                     if (result)
@@ -791,6 +792,7 @@ namespace ScanProcess
                                 //64byte
                                 //0x02+錯誤TYPE+錯誤資料+錯誤的CHECK CODE
                                 data = new byte[] { readByte[2] };
+                                result = false;
                             }
                             else
                             {
@@ -939,17 +941,18 @@ namespace ScanProcess
         {
             Device.Inserted -= ScannerInserted;
             Device.Removed -= ScannerRemoved;
+            Device.MonitorDeviceEvents = false;
             Device.CloseDevice();
             GC.SuppressFinalize(this);
         }
 
         /// <summary>
         /// The finalizer runs Dispose and touches Device, which may itself have been finalized
-        /// already.
+        /// already. Device is null when the constructor threw on a path that is not there.
         /// </summary>
         ~HidReportScanner()
         {
-            Dispose();
+            if (Device != null) Dispose();
         }
     }
 }

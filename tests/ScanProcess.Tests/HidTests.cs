@@ -61,6 +61,13 @@ namespace ScanProcess.Tests
             Assert.False(listed.IsOpen);
             HidDevices.Unplug(listed);
             HidDevices.Unplug(other);
+
+            // A path that is not there throws, and the finalizer of what was left must not.
+            Assert.ThrowsAny<Exception>(() => new HidReportScanner("hid-h1-missing"));
+            Assert.ThrowsAny<Exception>(() => new HidReportBluetooth("hid-h1-missing"));
+            Assert.ThrowsAny<Exception>(() => new HidReportDongle("hid-h1-missing"));
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
         }
 
         [Fact]
@@ -68,7 +75,8 @@ namespace ScanProcess.Tests
         {
             var sent = new List<byte[]>();
             var answering = true;
-            var newFrame = Plug("hid-h2-new", 0x4D9, data => { sent.Add(data); return answering ? Report(data[0], 0x0B, 0, 0) : null; });
+            var rejecting = false;
+            var newFrame = Plug("hid-h2-new", 0x4D9, data => { sent.Add(data); return rejecting ? Report(0x02, data[0], 0x01, 0x03) : answering ? Report(data[0], 0x0B, 0, 0) : null; });
             var oldFrame = Plug("hid-h2-old", 0x1234, data => { sent.Add(data); return answering ? Report(0x0B, data[1], 0) : null; });
             var scanner = new HidReportScanner(newFrame);
             var oldScanner = new HidReportScanner(oldFrame);
@@ -87,6 +95,10 @@ namespace ScanProcess.Tests
             Assert.True(scanner.SetBTTransMode());
             Assert.True(oldScanner.Restore());
             Assert.Equal(6, sent.Count);
+
+            // A new-frame scanner's error frame is a rejected command.
+            rejecting = true;
+            Assert.False(scanner.OnLighting());
 
             scanner.Dispose();
             oldScanner.Dispose();
@@ -112,8 +124,8 @@ namespace ScanProcess.Tests
 
             Assert.Equal("V1.4.2", scanner.GetFirmwareVersion());
             Assert.Equal("3950", scanner.GetBatteryVolumn());
-            Assert.Equal('3', scanner.GetCONConnectState());
-            Assert.Equal('1', scanner.GetSPPConnectState());
+            Assert.Equal(3, scanner.GetCONConnectState());
+            Assert.Equal(1, scanner.GetSPPConnectState());
             Assert.Equal("a1:b2:c3:d4:e5:f6", scanner.GetBTAddrress());
             address = "000000000000";
             Assert.Equal("", scanner.GetBTAddrress());
@@ -155,26 +167,35 @@ namespace ScanProcess.Tests
         [Fact]
         public void ListeningForwardsReportsTheDeviceSendsOfItsOwn()
         {
-            void AssertListens(HidDevice device, Action<Action<byte[]>> subscribe, Action start, Action stop)
+            // Commands that wait for an answer come first: they must not start read loops of their
+            // own, or the reports sent while listening come out of order.
+            void AssertListens(HidDevice device, Action<Action<byte[]>> subscribe, Action command, Action start, Action stop)
             {
                 var received = new BlockingCollection<byte[]>();
+                command();
+                command();
                 subscribe(received.Add);
                 start();
-                device.Send(new byte[] { 0x31, 0x32, 0x33 });
-                Assert.True(received.TryTake(out var data, 3000));
-                Assert.Equal(Report(0x31, 0x32, 0x33), data);
+                for (byte i = 1; i <= 100; i++)
+                    device.Send(new byte[] { 0x30, i });
+                for (byte i = 1; i <= 100; i++)
+                {
+                    Assert.True(received.TryTake(out var data, 3000));
+                    Assert.Equal(Report(0x30, i), data);
+                }
                 stop();
                 device.Send(new byte[] { 0x34 });
                 Assert.False(received.TryTake(out _, 300));
                 HidDevices.Unplug(device);
             }
 
-            var scanner = new HidReportScanner(Plug("hid-h5-scanner", 0x1234, _ => null));
-            AssertListens(HidDevices.GetDevice("hid-h5-scanner"), f => scanner.DataRecieved += d => f(d), scanner.StartListen, scanner.StopListen);
-            var bluetooth = new HidReportBluetooth(Plug("hid-h5-bluetooth", 0x1234, _ => null));
-            AssertListens(HidDevices.GetDevice("hid-h5-bluetooth"), f => bluetooth.DataRecieved += d => f(d), bluetooth.StartListen, bluetooth.StopListen);
-            var dongle = new HidReportDongle(Plug("hid-h5-dongle", 0x1234, _ => null));
-            AssertListens(HidDevices.GetDevice("hid-h5-dongle"), f => dongle.DataRecieved += d => f(d), dongle.StartListen, dongle.StopListen);
+            Func<byte[], byte[]> echo = data => data;
+            var scanner = new HidReportScanner(Plug("hid-h5-scanner", 0x1234, echo));
+            AssertListens(HidDevices.GetDevice("hid-h5-scanner"), f => scanner.DataRecieved += d => f(d), () => scanner.GetFirmwareVersion(), scanner.StartListen, scanner.StopListen);
+            var bluetooth = new HidReportBluetooth(Plug("hid-h5-bluetooth", 0x1234, echo));
+            AssertListens(HidDevices.GetDevice("hid-h5-bluetooth"), f => bluetooth.DataRecieved += d => f(d), () => bluetooth.ReadDongleBluetoothAddress(), bluetooth.StartListen, bluetooth.StopListen);
+            var dongle = new HidReportDongle(Plug("hid-h5-dongle", 0x1234, echo));
+            AssertListens(HidDevices.GetDevice("hid-h5-dongle"), f => dongle.DataRecieved += d => f(d), () => dongle.SendInstruction(new byte[] { 0x00, 0x02 }, out _), dongle.StartListen, dongle.StopListen);
             scanner.Dispose();
             bluetooth.Dispose();
             dongle.Dispose();
@@ -221,7 +242,7 @@ namespace ScanProcess.Tests
         }
 
         [Fact]
-        public void DongleInstructionReturnsTheAnswerWhileListening()
+        public void DongleInstructionReturnsTheAnswer()
         {
             // The dongle's answer arrives before its write completes.
             HidDevice device = null;
@@ -232,7 +253,6 @@ namespace ScanProcess.Tests
                 return null;
             });
             var dongle = new HidReportDongle(device);
-            dongle.StartListen();
 
             Assert.True(dongle.SendInstruction(new byte[] { 0x00, 0x02, 0x01, 0x23 }, out var data));
             Assert.Equal(Report(0x00, 0x02, 0x99, 0x87), data);
