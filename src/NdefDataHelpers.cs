@@ -377,7 +377,7 @@ namespace ScanProcess
                     data[0] = 0;
                     data[1] = 0;
                     data[2] = 0xF9;
-                    data[3] = 0x00;
+                    data[3] = 0xFF;
                     // Lock bits on Type 2 tags cannot be cleared once set, so call this only after
                     // all writes to the locked pages are done.
                     ret = picclock_ntag(0x00,data);

@@ -50,7 +50,7 @@ namespace ScanProcess.Tests
         public void LockPages3To15SetsTheLockBytes()
         {
             Assert.True(NdefDataHelpers.LockPages3_15(out _));
-            Assert.Equal(new byte[] { 0xF9, 0x00 }, ReadPages(2, 1).Skip(2));
+            Assert.Equal(new byte[] { 0xF9, 0xFF }, ReadPages(2, 1).Skip(2));
         }
     }
 }
