@@ -189,10 +189,12 @@ namespace ScanProcess
         /// </summary>
         void RequestHandle(byte[] bytes)
         {
-            if (requestResult != null)
+            // Read once, as SendData may clear it at any moment.
+            var request = requestResult;
+            if (request != null)
             {
                 // Message is passed as "", so info in SendData is empty whenever a reply arrived.
-                requestResult.Complete(true, bytes);
+                request.Complete(true, bytes);
                 requestReset.Set();
             }
         }
@@ -262,8 +264,8 @@ namespace ScanProcess
         }
         /// <summary>
         /// Returns false on a closed port. StartJob removes and re-adds the DataReceived handler so
-        /// repeated calls do not double it; a thread is started on every call when JobEnable is
-        /// true.
+        /// repeated calls do not double it; when JobEnable is true a poll thread is started unless
+        /// one is already running.
         /// </summary>
         public bool StartJob()
         {
@@ -274,11 +276,14 @@ namespace ScanProcess
             if (JobEnable)
             {
                 exitThread = false;
-                thread = new Thread(WorkCycle)
+                if (thread == null || !thread.IsAlive)
                 {
-                    IsBackground = true
-                };
-                thread.Start();
+                    thread = new Thread(WorkCycle)
+                    {
+                        IsBackground = true
+                    };
+                    thread.Start();
+                }
             }
             else
             {
@@ -534,8 +539,10 @@ namespace ScanProcess
                 readByte = null;
                 return false;
             }
-            // requestResult is set before writing so a fast reply is not dropped as unsolicited.
+            // requestResult is set and the signal reset before writing, so a fast reply is neither
+            // dropped as unsolicited nor cleared.
             requestResult = new DeviceResult(symbol, sendByte);
+            requestReset.Reset();
             try
             {
                 serial.Write(sendByte, 0, sendByte.Length);
@@ -549,10 +556,6 @@ namespace ScanProcess
             bool result;
             if (ackState)
             {
-                // Reset comes after the write, so a reply that lands in between sets the signal
-                // and is then cleared. That case ends in a timeout even though requestResult
-                // already holds the reply and Result is true.
-                requestReset.Reset();
                 requestReset.WaitOne(ExecuteTimeout);
                 readByte = requestResult.ReadByte;
                 info = requestResult.Message;

@@ -62,9 +62,13 @@ namespace ScanProcess.Tests
             var received = new Received(client);
             Assert.True(client.OpenConnect(22));
             Assert.True(client.StartJob());
+            // A second start adds no second reader, so every scan comes whole.
+            Assert.True(client.StartJob());
 
-            scanner.Send(Ascii("6901234567892\x03"));
-            Assert.Equal(Ascii("6901234567892"), received.Next());
+            for (int i = 0; i < 20; i++)
+                scanner.Send(Ascii("6901234567892\x03"));
+            for (int i = 0; i < 20; i++)
+                Assert.Equal(Ascii("6901234567892"), received.Next());
             Assert.Null(received.Next(300));
 
             Assert.True(client.StopJob());
