@@ -79,8 +79,7 @@ namespace ScanProcess
         public bool EnterTestMode()
         {
             byte type = 0xAD;
-            bool result = SendInstruction(type, "%#IFSNO$83", out _);
-            return result;
+            return SendInstruction(type, "%#IFSNO$83", out _);
         }
 
         /// <summary>
@@ -89,8 +88,7 @@ namespace ScanProcess
         public bool EnterDownloadMode()
         {
             byte type = 0xF8;
-            bool result = SendInstruction(type, "%#IFSNO$8E", out _);
-            return result;
+            return SendInstruction(type, "%#IFSNO$8E", out _);
         }
 
         /// <summary>
@@ -99,8 +97,7 @@ namespace ScanProcess
         public bool SetHidTransMode()
         {
             byte type = 0xF1;
-            bool result = SendInstruction(type, "%#IFSNO$2", out _);
-            return result;
+            return SendInstruction(type, "%#IFSNO$2", out _);
         }
 
         /// <summary>
@@ -109,8 +106,7 @@ namespace ScanProcess
         public bool OnLighting()
         {
             byte type = 0xF1;
-            bool result = SendInstruction(type, "%LKLED#NO", out _);
-            return result;
+            return SendInstruction(type, "%LKLED#NO", out _);
         }
 
         /// <summary>
@@ -119,8 +115,7 @@ namespace ScanProcess
         public bool OffLighting()
         {
             byte type = 0xF1;
-            bool result = SendInstruction(type, "%LKLED#NC", out _);
-            return result;
+            return SendInstruction(type, "%LKLED#NC", out _);
         }
 
         /// <summary>
@@ -129,8 +124,7 @@ namespace ScanProcess
         public bool OnSpareLighting()
         {
             byte type = 0xF1;
-            bool result = SendInstruction(type, "%LKLED#NOL", out _);
-            return result;
+            return SendInstruction(type, "%LKLED#NOL", out _);
         }
 
         /// <summary>
@@ -169,8 +163,7 @@ namespace ScanProcess
         public bool HibernateNow()
         {
             byte type = 0xF1;
-            bool result = SendInstruction(type, "$POWER#OFF", out _);
-            return result;
+            return SendInstruction(type, "$POWER#OFF", out _);
         }
 
         /// <summary>
@@ -179,8 +172,7 @@ namespace ScanProcess
         public bool SetStoreMode()
         {
             byte type = 0xF1;
-            bool result = SendInstruction(type, "%#INVMD", out _);
-            return result;
+            return SendInstruction(type, "%#INVMD", out _);
         }
 
         /// <summary>
@@ -189,8 +181,7 @@ namespace ScanProcess
         public bool ClearStoreMode()
         {
             byte type = 0xF1;
-            bool result = SendInstruction(type, "%#*NEW*", out _);
-            return result;
+            return SendInstruction(type, "%#*NEW*", out _);
         }
 
         /// <summary>
@@ -199,8 +190,7 @@ namespace ScanProcess
         public bool StoreDataTest(string content)
         {
             byte type = 0xFD;
-            bool result = SendInstruction(type, content, out _);
-            return result;
+            return SendInstruction(type, content, out _);
         }
 
         /// <summary>
@@ -210,8 +200,7 @@ namespace ScanProcess
         public bool SetNormalMode()
         {
             byte type = 0xF1;
-            bool result = SendInstruction(type, "%#NORMD", out _);
-            return result;
+            return SendInstruction(type, "%#NORMD", out _);
         }
 
         /// <summary>
@@ -220,8 +209,7 @@ namespace ScanProcess
         public bool EnableTimeStamp()
         {
             byte type = 0xF0;
-            bool result = SendInstruction(type, "%RTCSTAMP#1", out _);
-            return result;
+            return SendInstruction(type, "%RTCSTAMP#1", out _);
         }
 
         /// <summary>
@@ -230,8 +218,7 @@ namespace ScanProcess
         public bool DisableTimeStamp()
         {
             byte type = 0xF0;
-            bool result = SendInstruction(type, "%RTCSTAMP#0", out _);
-            return result;
+            return SendInstruction(type, "%RTCSTAMP#0", out _);
         }
 
         /// <summary>
@@ -240,8 +227,7 @@ namespace ScanProcess
         public bool TimeStampFormat(string format)
         {
             byte type = 0xF0;
-            bool result = SendInstruction(type, "%RTCSTAMP#" + format + "\r", out _);
-            return result;
+            return SendInstruction(type, "%RTCSTAMP#" + format + "\r", out _);
         }
 
         /// <summary>
@@ -250,8 +236,7 @@ namespace ScanProcess
         public bool UploadDataTest()
         {
             byte type = 0xF0;
-            bool result = SendInstruction(type, "%#TXMEM", out _);
-            return result;
+            return SendInstruction(type, "%#TXMEM", out _);
         }
 
         /// <summary>
@@ -260,8 +245,7 @@ namespace ScanProcess
         public bool Set2_4GAddr(byte[] addr)
         {
             byte type = 0xF4;
-            bool result = SendInstruction(type, "$RF#ADDR", out _, true, addr);
-            return result;
+            return SendInstruction(type, "$RF#ADDR", out _, true, addr);
         }
 
 
@@ -271,8 +255,7 @@ namespace ScanProcess
         public bool Set2_4GTransMode()
         {
             byte type = 0xF4;
-            bool result = SendInstruction(type, "%#IFSNO$1", out _);
-            return result;
+            return SendInstruction(type, "%#IFSNO$1", out _);
         }
 
         /// <summary>
@@ -283,8 +266,7 @@ namespace ScanProcess
         public bool Trans2_4GTest(string content)
         {
             byte type = 0xFF;
-            bool result = SendInstruction(type, content, out _);
-            return result;
+            return SendInstruction(type, content, out _);
         }
 
         /// <summary>
@@ -293,40 +275,35 @@ namespace ScanProcess
         public bool SetWirelessNotAutoSwitch()
         {
             byte type = 0xF8;
-            bool result = SendInstruction(type, "%000605", out _);
-            return result;
+            return SendInstruction(type, "%000605", out _);
         }
 
         /// <summary> AT+REBOOT </summary>
         public bool SetBT_ReBoot()
         {
             byte type = 0xF8;
-            bool result = SendInstruction(type, "AT+REBOOT", out _);
-            return result;
+            return SendInstruction(type, "AT+REBOOT", out _);
         }
 
         /// <summary> AT+MODE=1 </summary>
         public bool SetBT_SPPMode()
         {
             byte type = 0xF8;
-            bool result = SendInstruction(type, "AT+MODE=1", out _);
-            return result;
+            return SendInstruction(type, "AT+MODE=1", out _);
         }
 
         /// <summary> %%喇叭滴滴聲，3秒後自動斷線。 </summary>
         public bool BluetoothConnect(string addr)
         {
             byte type = 0xF8;
-            bool result = SendInstruction(type, "%%" + addr + "$", out _);
-            return result;
+            return SendInstruction(type, "%%" + addr + "$", out _);
         }
 
         /// <summary> AT+SPPCONN=XXXXXXXXXXXX </summary>
         public bool BluetoothSPPConnect(string addr)
         {
             byte type = 0xF8;
-            bool result = SendInstruction(type, "AT+SPPCONN=" + addr, out _);
-            return result;
+            return SendInstruction(type, "AT+SPPCONN=" + addr, out _);
         }
 
         /// <summary>
@@ -401,16 +378,14 @@ namespace ScanProcess
         public bool SetBT_BLEMode()
         {
             byte type = 0xF8;
-            bool result = SendInstruction(type, "AT+MODE=3", out _);
-            return result;
+            return SendInstruction(type, "AT+MODE=3", out _);
         }
 
         /// <summary> 切到藍芽指令傳輸模式 </summary>
         public bool SetBTTransMode()
         {
             byte type = 0xF7;
-            bool result = SendInstruction(type, "%#IFSNO$4", out _, false);
-            return result;
+            return SendInstruction(type, "%#IFSNO$4", out _, false);
         }
 
         /// <summary> AT+ADDR </summary>
@@ -484,8 +459,7 @@ namespace ScanProcess
         public bool SetBT_Disconnect()
         {
             byte type = 0xF8;
-            bool result = SendInstruction(type, "%%ALL-CH", out _);
-            return result;
+            return SendInstruction(type, "%%ALL-CH", out _);
         }
 
         /// <summary>
@@ -507,8 +481,7 @@ namespace ScanProcess
             // 0x03 marks the end of the test payload for the scanner.
             lists.Add(0x03);
 
-            bool result = SendInstruction(type, Encoding.Default.GetString(lists.ToArray()), out _);
-            return result;
+            return SendInstruction(type, Encoding.Default.GetString(lists.ToArray()), out _);
         }
 
         /// <summary>
@@ -517,8 +490,7 @@ namespace ScanProcess
         public bool Restore()
         {
             byte type = 0xF8;
-            bool result = SendInstruction(type, "%#IFSNO$B", out _, false);
-            return result;
+            return SendInstruction(type, "%#IFSNO$B", out _, false);
         }
 
         public bool BurnFirmware(byte[] content, Action<int, int> action)
