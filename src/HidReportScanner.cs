@@ -499,49 +499,49 @@ namespace ScanProcess
             // example, 130 bytes become 3 packets of 60, 60 and 10.
             int transSize = 60; //固定一次60byte
             int totalCount = content.Length / transSize; //算出總共要送幾次
-            if (content.Length % 60 != 0) totalCount++; //因為上面用了無條件捨去，所以如果沒被整除這裡需要加一次
+            if (content.Length % transSize != 0) totalCount++; //因為上面用了無條件捨去，所以如果沒被整除這裡需要加一次
 
             //送啟動碼
-            byte[] readbuffer = new byte[1024];
+            byte[] sendBuffer = new byte[1024];
             var offSet = 0;
 
             // Start frame: BB FA 00, packet count low/high, then the low and high bytes of the
             // checksum over the whole image. Only 16 bits of the checksum are sent.
-            readbuffer[offSet++] = 0xBB;
-            readbuffer[offSet++] = 0xFA;
-            readbuffer[offSet++] = 0x00;
-            readbuffer[offSet++] = (byte)(totalCount & 0xFF);
-            readbuffer[offSet++] = (byte)(totalCount >> 8);
+            sendBuffer[offSet++] = 0xBB;
+            sendBuffer[offSet++] = 0xFA;
+            sendBuffer[offSet++] = 0x00;
+            sendBuffer[offSet++] = (byte)(totalCount & 0xFF);
+            sendBuffer[offSet++] = (byte)(totalCount >> 8);
 
             //checkSum低位
             int checkSum = CheckSum(content, content.Length);
-            readbuffer[offSet++] = (byte)(checkSum & 0xFF);
+            sendBuffer[offSet++] = (byte)(checkSum & 0xFF);
             //checkSum高位
-            readbuffer[offSet++] = (byte)(checkSum >> 8);
+            sendBuffer[offSet++] = (byte)(checkSum >> 8);
 
             bool firmwareResult;
             byte[] readbyte;
 
-            firmwareResult = SendInstruction(readbuffer, "startBurn", out readbyte);
+            firmwareResult = SendInstruction(sendBuffer, "startBurn", out readbyte);
             if (firmwareResult)
             {
                 //送升級資料
                 for (int i = 0; i < totalCount; i++)
                 {
-                    readbuffer = new byte[1024];
-                    readbuffer[0] = 0xBB;
+                    sendBuffer = new byte[1024];
+                    sendBuffer[0] = 0xBB;
                     //封包順序
-                    readbuffer[1] = (byte)(((i + 1) & 0xFF));
-                    readbuffer[2] = (byte)(((i + 1) >> 8));
+                    sendBuffer[1] = (byte)(((i + 1) & 0xFF));
+                    sendBuffer[2] = (byte)(((i + 1) >> 8));
 
                     int writeSize = transSize;
                     // The last packet copies only the remainder, and the rest of the 1024-byte
                     // buffer stays zero.
                     if ((i * transSize) + transSize >= content.Length)
                         writeSize = content.Length - (i * transSize);
-                    Array.Copy(content, (i * transSize), readbuffer, 3, writeSize);
+                    Array.Copy(content, (i * transSize), sendBuffer, 3, writeSize);
 
-                    firmwareResult = SendInstruction(readbuffer, "burn" + i.ToString(), out readbyte);
+                    firmwareResult = SendInstruction(sendBuffer, "burn" + i.ToString(), out readbyte);
 
                     // Progress is reported before the result is checked, so the failing packet is
                     // counted too.
