@@ -154,12 +154,12 @@ namespace ScanProcess
         /// 发送指令
         /// </summary>
         /// <param name="type">指令类型</param>
-        /// <param name="commod">指令</param>
+        /// <param name="command">指令</param>
         /// <param name="data">回复内容</param>
         /// <param name="ack">是否需要回复</param>
         /// <param name="bytes">参数</param>
         /// <returns></returns>
-        public bool SendInstruction(byte type, string commod, out byte[] data, bool ack = true, byte[] bytes = null)
+        public bool SendInstruction(byte type, string command, out byte[] data, bool ack = true, byte[] bytes = null)
         {
             // Frame: type byte, length, command text, optional argument bytes, then a one-byte
             // sum. The length counts command plus arguments plus 3, e.g. "AD+ADDR" gives 7+3=10.
@@ -172,15 +172,15 @@ namespace ScanProcess
             {
                 // The length is one byte and counts the UTF-8 bytes; more than 252 bytes of content
                 // gives a wrong length.
-                buffer[mIndex] = (byte)(Encoding.UTF8.GetByteCount(commod) + bytes.Length + 3);
+                buffer[mIndex] = (byte)(Encoding.UTF8.GetByteCount(command) + bytes.Length + 3);
                 mIndex++;
             }
             else
             {
-                buffer[mIndex] = (byte)(Encoding.UTF8.GetByteCount(commod) + 3);
+                buffer[mIndex] = (byte)(Encoding.UTF8.GetByteCount(command) + 3);
                 mIndex++;
             }
-            foreach (var b in Encoding.UTF8.GetBytes(commod))
+            foreach (var b in Encoding.UTF8.GetBytes(command))
             {
                 buffer[mIndex] = b;
                 mIndex++;
@@ -197,19 +197,19 @@ namespace ScanProcess
             // low 8 bits.
             buffer[mIndex] = (byte)(CheckSumMethod(buffer, mIndex) & 0xFF);
             mIndex++;
-            var device = Device.CreateReport();
-            device.ReportId = ReportId;
-            device.Data = buffer;
+            var writeReport = Device.CreateReport();
+            writeReport.ReportId = ReportId;
+            writeReport.Data = buffer;
             // entity is replaced before the write so the reply is written into this request's
             // entity.
             entity = new HidReportResult()
             {
-                Symbol = commod,
+                Symbol = command,
                 SendByte = buffer
             };
             // Reset happens before writing so a reply arriving at once still sets the signal.
             ReceiveReset.Reset();//设置为无信号 继续接收数据
-            var result = Device.WriteReport(device);
+            var result = Device.WriteReport(writeReport);
             if (result)
             {
                 if (ack)

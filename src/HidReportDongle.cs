@@ -98,10 +98,10 @@ namespace ScanProcess
                                           0x34,
                                           0x56,
                                           0x78 };
-            var device = Device.CreateReport();
-            device.ReportId = ReportId;
-            device.Data = buffer;
-            if (Device.WriteReport(device))
+            var writeReport = Device.CreateReport();
+            writeReport.ReportId = ReportId;
+            writeReport.Data = buffer;
+            if (Device.WriteReport(writeReport))
             {
                 // This synchronous read blocks until a report arrives, with no timeout here.
                 var report = Device.ReadReportSync(ReportId);
@@ -168,16 +168,16 @@ namespace ScanProcess
         public bool SendInstruction(byte[] buffer, out byte[] data)
         {
             data = null;
-            var device = Device.CreateReport();
-            device.ReportId = ReportId;
-            device.Data = buffer;
+            var writeReport = Device.CreateReport();
+            writeReport.ReportId = ReportId;
+            writeReport.Data = buffer;
             entity = new HidReportResult()
             {
                 Symbol = "",
                 SendByte = buffer
             };
             ReceiveReset.Reset();//设置为无信号 继续接收数据
-            var result = Device.WriteReport(device);
+            var result = Device.WriteReport(writeReport);
             if (result)
             {
                 // The answer comes through the read loop, started here unless already running.
