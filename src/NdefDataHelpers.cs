@@ -62,7 +62,6 @@ namespace ScanProcess
             int i;
             byte ret;
             //设定 PWD,密码设定，必须和后面写密码一致
-            string ps = password;
             byte[] PWD = new byte[4];
             //设定 Control Word,控制字节
             byte Control_Word = 0;
@@ -74,7 +73,7 @@ namespace ScanProcess
                 // Each two characters of the password are read as one hex byte, so "1A" becomes
                 // 0x1A. The password needs 8 hex digits, and a non-hex character throws
                 // FormatException.
-                CF[i + 8] = Convert.ToByte(Convert.ToInt32(ps.Substring(i * 2, 2), 16));
+                CF[i + 8] = Convert.ToByte(Convert.ToInt32(password.Substring(i * 2, 2), 16));
             }
             CF[12] = 0x16; CF[13] = 0x16;
             CF[14] = 0x00; CF[15] = 0x00;
@@ -117,7 +116,7 @@ namespace ScanProcess
         }
         public static bool WriteBluetooth(string name, string address, out string message)
         {
-            NdefMessage message2 = new NdefMessage
+            NdefMessage ndefMessage = new NdefMessage
             {
                 new NdefBtSecureSimplePairingRecord
                 {
@@ -127,7 +126,7 @@ namespace ScanProcess
             };
             // ToByteArray gives the bare NDEF message, and the code below wraps it in a TLV before
             // writing.
-            byte[] finalRaw = message2.ToByteArray();
+            byte[] finalRaw = ndefMessage.ToByteArray();
             bool result = true;
             message = "";
             // one page is four byte. calculating offset before writing
@@ -194,15 +193,13 @@ namespace ScanProcess
             byte[] serialnum = new byte[7];
             byte[] picckey = new byte[4];
             byte Control_Word;
-            string ps;
             // Any password other than 8 characters sends no key and leaves EXTERNKEY clear. The
             // same field sets the tag password in InitializeTags, so both sides stay in step.
             if (password.Length == 8)
             {
-                ps = password;
                 for (int i = 0; i < 4; i++)
                 {
-                    picckey[i] = Convert.ToByte(Convert.ToInt32(ps.Substring(i * 2, 2), 16));
+                    picckey[i] = Convert.ToByte(Convert.ToInt32(password.Substring(i * 2, 2), 16));
                 }
                 Control_Word = EXTERNKEY;
             }
@@ -215,7 +212,7 @@ namespace ScanProcess
             byte piccntag_blockadd = (byte)index;
             byte piccntag_blocksize = (byte)count;
             bool result = false;
-            ret = piccwriteex_ntag(Control_Word, serialnum, picckey, (byte)piccntag_blockadd, (byte)piccntag_blocksize, buffer);
+            ret = piccwriteex_ntag(Control_Word, serialnum, picckey, piccntag_blockadd, piccntag_blocksize, buffer);
             switch (ret)
             {
                 case 0:
@@ -243,7 +240,7 @@ namespace ScanProcess
         }
         public static bool WriteBluetoothSinglePage(string name, string address, out string message)
         {
-            NdefMessage message2 = new NdefMessage
+            NdefMessage ndefMessage = new NdefMessage
             {
                 new NdefBtSecureSimplePairingRecord
                 {
@@ -251,7 +248,7 @@ namespace ScanProcess
                     CompleteLocalName = name
                 }
             };
-            byte[] finalRaw = message2.ToByteArray();
+            byte[] finalRaw = ndefMessage.ToByteArray();
             bool result = true;
             message = "";
             // one page is four byte. calculating offset before writing
