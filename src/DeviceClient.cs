@@ -31,7 +31,7 @@ namespace ScanProcess
         /// <summary>
         /// 数据长度
         /// </summary>
-        int bufferFlag;
+        int bufferLength;
         /// <summary>
         /// The previous byte, kept across reads so a CR LF pair is still found when it spans two
         /// reads.
@@ -85,34 +85,34 @@ namespace ScanProcess
                             {
                                 bufferZero = false;
                                 Array.Clear(dataBuffer, 0, bufferSize);
-                                bufferFlag = 0;
+                                bufferLength = 0;
                             }
                             else if (lastByte == readSuffix[0] && b == readSuffix[1])
                             {
-                                // With bufferFlag at 0 (a bare LF after a CR that was taken
+                                // With bufferLength at 0 (a bare LF after a CR that was taken
                                 // elsewhere) the length is -1 and creating the array throws.
-                                var mLength = bufferFlag - 1;
+                                var mLength = bufferLength - 1;
                                 mBytes = new byte[mLength];
                                 Array.Copy(dataBuffer, mBytes, mLength);
                                 RequestHandle(mBytes);
                                 bufferZero = true;
                                 Array.Clear(dataBuffer, 0, bufferSize);
-                                bufferFlag = 0;
+                                bufferLength = 0;
                             }
                             else if (b == dataSuffix[0])
                             {
-                                var mLength = bufferFlag;
+                                var mLength = bufferLength;
                                 mBytes = new byte[mLength];
                                 Array.Copy(dataBuffer, mBytes, mLength);
                                 ReceiveHandle(mBytes);
                                 bufferZero = true;
                                 Array.Clear(dataBuffer, 0, bufferSize);
-                                bufferFlag = 0;
+                                bufferLength = 0;
                             }
                             else
                             {
-                                dataBuffer[bufferFlag] = b;
-                                bufferFlag++;
+                                dataBuffer[bufferLength] = b;
+                                bufferLength++;
                             }
                         }
                         else
@@ -148,32 +148,32 @@ namespace ScanProcess
                         {
                             bufferZero = false;
                             Array.Clear(dataBuffer, 0, bufferSize);
-                            bufferFlag = 0;
+                            bufferLength = 0;
                         }
                         else if (lastByte == readSuffix[0] && b == readSuffix[1])
                         {
-                            var mLength = bufferFlag - 1;
+                            var mLength = bufferLength - 1;
                             mBytes = new byte[mLength];
                             Array.Copy(dataBuffer, mBytes, mLength);
                             RequestHandle(mBytes);
                             bufferZero = true;
                             Array.Clear(dataBuffer, 0, bufferSize);
-                            bufferFlag = 0;
+                            bufferLength = 0;
                         }
                         else if (b == dataSuffix[0])
                         {
-                            var mLength = bufferFlag;
+                            var mLength = bufferLength;
                             mBytes = new byte[mLength];
                             Array.Copy(dataBuffer, mBytes, mLength);
                             ReceiveHandle(mBytes);
                             bufferZero = true;
                             Array.Clear(dataBuffer, 0, bufferSize);
-                            bufferFlag = 0;
+                            bufferLength = 0;
                         }
                         else
                         {
-                            dataBuffer[bufferFlag] = b;
-                            bufferFlag++;
+                            dataBuffer[bufferLength] = b;
+                            bufferLength++;
                         }
                     }
                     else
@@ -437,7 +437,7 @@ namespace ScanProcess
         {
             // The bytes are sent as given, with no prefix or suffix, and success needs 0x06 as the
             // first reply byte.
-            string info = $"sendByte";
+            string info = "sendByte";
             // Null data throws here rather than being reported.
             byte[] sendBytes = new byte[data.Length];
             Array.Copy(data, sendBytes, data.Length);
@@ -479,7 +479,7 @@ namespace ScanProcess
                     sendBytes[num] = b;
                     num++;
                 }
-                foreach (var b in Encoding.ASCII.GetBytes(data.ToString()))
+                foreach (var b in Encoding.ASCII.GetBytes(data))
                 {
                     sendBytes[num] = b;
                     num++;
@@ -492,7 +492,7 @@ namespace ScanProcess
             }
             else
             {
-                foreach (var b in Encoding.ASCII.GetBytes(data.ToString()))
+                foreach (var b in Encoding.ASCII.GetBytes(data))
                 {
                     sendBytes[num] = b;
                     num++;
