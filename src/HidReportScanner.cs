@@ -315,26 +315,26 @@ namespace ScanProcess
             byte type = 0xF8;
             if (SendInstruction(type, "AT+CONSTAT", out var data))
             {
-                var result = false;
-                var check = -1;
+                var afterEquals = false;
+                var state = -1;
                 // The state is the ASCII digit that follows the first '=' (0x3D), so "3" gives 3.
                 // If there is no '=' the result is -1.
                 foreach (var item in data)
                 {
-                    if (result)
+                    if (afterEquals)
                     {
-                        check = item - '0';
+                        state = item - '0';
                         break;
                     }
 
                     if (item == 0x3D)
                     {
-                        result = true;
+                        afterEquals = true;
                         continue;
                     }
                 }
 
-                return check;
+                return state;
             }
 
             return -1;
@@ -349,24 +349,24 @@ namespace ScanProcess
             byte type = 0xF8;
             if (SendInstruction(type, "AT+SPPSTAT", out var data))
             {
-                var result = false;
-                var check = -1;
+                var afterEquals = false;
+                var state = -1;
                 foreach (var item in data)
                 {
-                    if (result)
+                    if (afterEquals)
                     {
-                        check = item - '0';
+                        state = item - '0';
                         break;
                     }
 
                     if (item == 0x3D)
                     {
-                        result = true;
+                        afterEquals = true;
                         continue;
                     }
                 }
 
-                return check;
+                return state;
             }
 
             return -1;
@@ -470,8 +470,7 @@ namespace ScanProcess
         {
             byte type = 0xFE;
             List<byte> lists = new List<byte>();
-            // Encoding.Default is the system ANSI code page. SendInstruction re-encodes the string
-            // as UTF-8, so non-ASCII content may not round-trip as the same bytes.
+            // Encoding.Default is UTF-8 on .NET, the encoding SendInstruction uses too.
             var bts = Encoding.Default.GetBytes(content);
             foreach (var item in bts)
             {
